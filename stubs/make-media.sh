@@ -9,8 +9,8 @@ out=media.tmp
 rm -rf "$out" && mkdir -p "$out/hls" "$out/dash"
 
 ffmpeg -hide_banner -loglevel error -y \
-  -f lavfi -i "testsrc2=size=640x360:rate=25:duration=6" \
-  -f lavfi -i "sine=frequency=440:duration=6" -f lavfi -i "sine=frequency=880:duration=6" \
+  -f lavfi -i "testsrc2=size=640x360:rate=25:duration=20" \
+  -f lavfi -i "sine=frequency=440:duration=20" -f lavfi -i "sine=frequency=880:duration=20" \
   -filter_complex "[0:v]split=2[a][b];[b]scale=320:180[small]" \
   -map "[a]" -map "[small]" -map 1:a -map 2:a \
   -c:v libx264 -preset ultrafast -g 25 -c:a aac -b:a 64k \

@@ -24,14 +24,14 @@ public sealed class PlaybackPathTests
         // The stand-in's playlist names its first segment by an absolute address.
         var segments = (await Get(local)).Split('\n').Where(l => l.Length > 0 && !l.StartsWith('#')).ToList();
         Assert.Equal(local.Replace("mixed.m3u8", "seg_000.ts"), segments[0]);
-        Assert.Equal(new[] { "seg_001.ts", "seg_002.ts" }, segments.Skip(1));
+        Assert.Equal(Enumerable.Range(1, segments.Count - 1).Select(n => $"seg_{n:000}.ts"), segments.Skip(1));
         foreach (string segment in segments)
         {
             var bytes = await Stand.Client.GetByteArrayAsync(new Uri(new Uri(local), segment));
             Assert.Equal(File.ReadAllBytes(Stand.Media("hls/v0/" + segment.Split('/').Last())), bytes);
         }
         var guarded = StandIn.Requests.Skip(seen).ToList();
-        Assert.Equal(4, guarded.Count);
+        Assert.Equal(1 + segments.Count, guarded.Count);
         Assert.All(guarded, r => Assert.Equal((server + "/page/1", "TestAgent", server),
             (r.Headers["Referer"], r.Headers["User-Agent"], r.Headers["Origin"])));
     }
