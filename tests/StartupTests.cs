@@ -137,7 +137,6 @@ public sealed class StartupTests
         Assert.Null(NetGuard.DetectSniffer());
         string fake = Path.Combine(Stand.NewPaths().Root, "mitmdump");
         File.Copy("/bin/sleep", fake);
-        File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         using var sniffer = Process.Start(fake, "30");
         try { Assert.Equal("mitmdump", NetGuard.DetectSniffer()); }
         finally { sniffer.Kill(); sniffer.WaitForExit(); }

@@ -58,3 +58,34 @@ public sealed class ChannelItem : Bindable
     public string Initial
         => Name.Trim().Length > 0 ? Name.Trim().Substring(0, 1).ToUpperInvariant() : "؟";
 }
+
+/// <summary>The sidebar's tabs.</summary>
+public enum MainTab { Channels, Quaverex2, Quaverex3, Quaverex4, Iptv, Favorites }
+
+/// <summary>The status pill's colours.</summary>
+public enum StatusKind { Idle, Loading, Live, Buffering, Paused, Error }
+
+/// <summary>A group in the section picker; the empty key is "all".</summary>
+public sealed record GroupChip(string Key, string Title, int Count);
+
+/// <summary>A row of the IPTV browser: a server, a group, or the add-source action.</summary>
+public sealed class NavItem
+{
+    public NavItem(string title, string subtitle, string logo, object target)
+    {
+        Title = title;
+        Subtitle = subtitle;
+        Logo = logo;
+        Target = target;
+        Mark = title.Trim().Length > 0 ? title.Trim().Substring(0, 1).ToUpperInvariant() : "؟";
+    }
+
+    public string Title { get; }
+    public string Subtitle { get; }
+    public string Logo { get; }
+    public object Target { get; }
+    /// <summary>The letter shown when there is no logo.</summary>
+    public string Mark { get; init; }
+    public bool IsAction { get; init; }
+    public bool CanRemove { get; init; }
+}
