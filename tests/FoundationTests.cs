@@ -3,6 +3,7 @@ using Quaverex.Core.Settings;
 
 namespace Quaverex.Tests;
 
+/// <summary>Settings and the channel model.</summary>
 public sealed class FoundationTests
 {
     [Fact]

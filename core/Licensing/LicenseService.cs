@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -75,14 +73,10 @@ public sealed class LicenseService
         if (!Uri.TryCreate(ServerEndpoints.Base, UriKind.Absolute, out var server)
             || server.Scheme is not ("http" or "https"))
             return new LicenseResult(LicenseStatus.NotConfigured, null);
-        string body = JsonConvert.SerializeObject(new { code, device = DeviceId() });
         try
         {
-            using var response = await Http.SendAsync(() => new HttpRequestMessage(
-                HttpMethod.Post, ServerEndpoints.Base.TrimEnd('/') + "/license")
-            {
-                Content = new StringContent(body, Encoding.UTF8, "application/json"),
-            }, ct).ConfigureAwait(false);
+            using var response = await Http.PostJsonAsync(ServerEndpoints.Base.TrimEnd('/') + "/license",
+                new { code, device = DeviceId() }, ct).ConfigureAwait(false);
             var status = (int)response.StatusCode switch
             {
                 200 => LicenseStatus.Ok,
@@ -118,6 +112,7 @@ public sealed class LicenseService
         return id;
     }
 
+    /// <summary>The licence as kept in <c>license.json</c>.</summary>
     sealed class Stored
     {
         public string Code { get; set; } = "";

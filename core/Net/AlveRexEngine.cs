@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -53,11 +51,8 @@ public sealed class AlveRexEngine
 
     async Task<Account> RequestAccountAsync(bool renew, CancellationToken ct)
     {
-        string body = JsonConvert.SerializeObject(new { renew, username = CurrentUsername });
-        using var response = await Http.SendAsync(() => new HttpRequestMessage(HttpMethod.Post, ServerEndpoints.Current.AlveRex)
-        {
-            Content = new StringContent(body, Encoding.UTF8, "application/json"),
-        }, ct).ConfigureAwait(false);
+        using var response = await Http.PostJsonAsync(ServerEndpoints.Current.AlveRex,
+            new { renew, username = CurrentUsername }, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new PanelHttpException((int)response.StatusCode);
         var account = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false))
             .ToObject<Account>(JsonSerializer.Create(JsonFile.Options))!;
@@ -65,6 +60,7 @@ public sealed class AlveRexEngine
         return account;
     }
 
+    /// <summary>The account the broker handed out, kept in <c>alverex.json</c>.</summary>
     sealed class Account
     {
         public string Host { get; set; } = "";

@@ -47,6 +47,7 @@ public sealed class Doh
         return address;
     }
 
+    /// <summary>One looked-up address and until when it holds.</summary>
     sealed class Answer
     {
         public string Address { get; set; } = "";

@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Quaverex.Core.Net;
@@ -52,6 +54,12 @@ internal static class Http
         try { return (await Dns.GetHostAddressesAsync(host).ConfigureAwait(false)).Length > 0; }
         catch (SocketException) { return false; }
     }
+
+    internal static Task<HttpResponseMessage> PostJsonAsync(string url, object body, CancellationToken ct)
+        => SendAsync(() => new HttpRequestMessage(HttpMethod.Post, url)
+        {
+            Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"),
+        }, ct);
 
     /// <summary>GET as text; a non-success status throws <see cref="PanelHttpException"/>.</summary>
     internal static async Task<string> GetStringAsync(string url, CancellationToken ct, Action<HttpRequestMessage>? prepare = null)

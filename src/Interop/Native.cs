@@ -6,12 +6,14 @@ namespace Quaverex.App.Interop;
 /// <summary>The Win32 calls the window and the video host need.</summary>
 internal static class Native
 {
+    /// <summary>A rectangle in device pixels.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct RECT
     {
         public int Left, Top, Right, Bottom;
     }
 
+    /// <summary>A monitor's bounds and work area; <c>cbSize</c> must be set before the call.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct MONITORINFO
     {
