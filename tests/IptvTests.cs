@@ -53,7 +53,7 @@ public sealed class IptvTests
     }
 
     [Fact]
-    public async Task Playlist_failures_carry_what_the_dialog_matches()
+    public async Task Lineup_failures_carry_what_the_dialog_matches()
     {
         string server = await Stand.StartAsync();
         var xtream = new XtreamApi(Stand.NewPaths());
@@ -66,6 +66,9 @@ public sealed class IptvTests
         var empty = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             xtream.FetchAsync(Playlist(server + "/get.php?username=old&password=old-pass"), default, true));
         Assert.Equal("no channels returned", empty.Message);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            xtream.FetchAsync(UserSource.Xtream("", server, "active", "wrong").ToServer(), default, true));
+        Assert.Equal("no channels returned", refused.Message);
     }
 
     [Fact]

@@ -33,7 +33,8 @@ public sealed class Doh
         if (_answers.TryGetValue(host, out var known) && known.Until > DateTime.UtcNow)
             return IPAddress.Parse(known.Address);
         string doh = ServerEndpoints.Current.Doh;
-        if (doh.Length == 0) return null;
+        // The resolver's own host can't be looked up through itself.
+        if (!Uri.TryCreate(doh, UriKind.Absolute, out var resolver) || resolver.Host == host) return null;
         var reply = await Http.GetJsonAsync(doh + "?name=" + Uri.EscapeDataString(host) + "&type=A", ct,
             r => r.Headers.Accept.ParseAdd("application/dns-json")).ConfigureAwait(false);
         var record = (reply["Answer"] as JArray)?.FirstOrDefault(a => (int?)a["type"] == 1);

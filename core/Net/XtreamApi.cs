@@ -131,8 +131,9 @@ public sealed class XtreamApi
     static async Task<XtreamList> LoadAccountAsync(XtreamServer server, string idPrefix, CancellationToken ct)
     {
         string api = Api(server.Host, server.User, server.Pass);
-        var categories = (JArray)await Http.GetJsonAsync(api + "&action=get_live_categories", ct).ConfigureAwait(false);
-        var streams = (JArray)await Http.GetJsonAsync(api + "&action=get_live_streams", ct).ConfigureAwait(false);
+        // A refused account answers with its user info instead of a list: no channels.
+        var categories = await Http.GetJsonAsync(api + "&action=get_live_categories", ct).ConfigureAwait(false) as JArray ?? new JArray();
+        var streams = await Http.GetJsonAsync(api + "&action=get_live_streams", ct).ConfigureAwait(false) as JArray ?? new JArray();
         var names = categories.ToDictionary(c => (string?)c["category_id"] ?? "", c => (string?)c["category_name"] ?? "");
         var list = new XtreamList { Groups = names.Values.Distinct().ToList() };
         string live = server.Host.TrimEnd('/') + "/live/" + Uri.EscapeDataString(server.User) + "/"
