@@ -1,4 +1,3 @@
-using Quaverex.Core.Models;
 using Quaverex.Core.Net;
 using Quaverex.Stubs;
 

@@ -53,8 +53,8 @@ internal static class FeedCache
 {
     static readonly TimeSpan Fresh = TimeSpan.FromMinutes(30);
 
-    internal static bool IsFresh(string file)
-        => File.Exists(file) && DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < Fresh;
+    internal static bool IsFresh(string file, TimeSpan? age = null)
+        => File.Exists(file) && DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < (age ?? Fresh);
 
     internal static List<Channel> Read(string file) => JsonFile.Read<List<Channel>>(file) ?? new();
 

@@ -85,8 +85,7 @@ public sealed class XtreamApi
 
     public XtreamList? ReadCache(XtreamServer server) => JsonFile.Read<XtreamList>(CacheFile(server));
 
-    public bool IsFresh(XtreamServer server)
-        => File.Exists(CacheFile(server)) && DateTime.UtcNow - File.GetLastWriteTimeUtc(CacheFile(server)) < Fresh;
+    public bool IsFresh(XtreamServer server) => FeedCache.IsFresh(CacheFile(server), Fresh);
 
     public void Forget(XtreamServer server)
     {
