@@ -55,7 +55,7 @@ public sealed class AlveRexEngine
             new { renew, username = CurrentUsername }, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new PanelHttpException((int)response.StatusCode);
         var account = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false))
-            .ToObject<Account>(JsonSerializer.Create(JsonFile.Options))!;
+            .ToObject<Account>(JsonFile.Serializer)!;
         JsonFile.Write(_accountFile, account);
         return account;
     }

@@ -59,7 +59,7 @@ internal static class FeedCache
     internal static List<Channel> Read(string file) => JsonFile.Read<List<Channel>>(file) ?? new();
 
     internal static List<Channel> Parse(JToken list)
-        => list.ToObject<List<Channel>>(Newtonsoft.Json.JsonSerializer.Create(JsonFile.Options)) ?? new();
+        => list.ToObject<List<Channel>>(JsonFile.Serializer) ?? new();
 
     /// <summary>The cache unless stale or forced; a failed fetch throws and leaves it as it was.</summary>
     internal static async Task<FeedResult> LoadAsync(string file, bool force, Func<Task<List<Channel>>> fetch)

@@ -47,7 +47,7 @@ public sealed class ServerEndpoints
     public async Task<bool> RefreshAsync(CancellationToken ct)
     {
         var token = await _api.GetJsonAsync(Base.TrimEnd('/') + "/links", ct).ConfigureAwait(false);
-        var links = token.ToObject<Links>(JsonSerializer.Create(JsonFile.Options))!;
+        var links = token.ToObject<Links>(JsonFile.Serializer)!;
         bool changed = JsonConvert.SerializeObject(links) != JsonConvert.SerializeObject(Current);
         JsonFile.Write(_file, links);
         Current = links;

@@ -20,6 +20,9 @@ internal static class JsonFile
         ObjectCreationHandling = ObjectCreationHandling.Replace,
     };
 
+    /// <summary>The same shape, for reading parsed server answers.</summary>
+    internal static readonly JsonSerializer Serializer = JsonSerializer.Create(Options);
+
     /// <summary>The file's content, or default when it is missing or unreadable.</summary>
     internal static T? Read<T>(string path)
     {
