@@ -87,6 +87,11 @@ public sealed class EngineTests
         await pipe.ConnectAsync(5000);
         await pipe.WriteAsync(Encoding.UTF8.GetBytes("{\"command\":[\"keypress\",\"PGDWN\"]}\n"));
         await run.Until("message quaverex next");
+
+        // A channel opened while paused plays.
+        lock (run.Seen) run.Seen.Clear();
+        await run.Player.PlayAsync(new Channel { Id = "t", Url = server + "/media/hls/v0/index.m3u8" });
+        await run.Until("state Playing");
     }
 
     [Fact]
@@ -105,6 +110,11 @@ public sealed class EngineTests
 
         using var wrong = new Run("/nonexistent/mpv");
         await Assert.ThrowsAnyAsync<Exception>(() => wrong.Player.StartAsync(wrong.Options, "", default));
+        // An engine that dies during its start only throws: no Exited to restart it a second time.
+        using var dies = new Run("/bin/false");
+        await Assert.ThrowsAnyAsync<Exception>(() => dies.Player.StartAsync(dies.Options, "", default));
+        await Task.Delay(500);
+        Assert.DoesNotContain("exited", dies.Seen);
         Assert.DoesNotContain(Process.GetProcessesByName("mpv"),
             p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(wrong.Options.PipeName));
     }
@@ -184,5 +194,11 @@ public sealed class EngineTests
         auto.NewStream(t);
         Assert.Null(auto.Next(t.AddSeconds(5), PlayerState.Buffering, At(720), 0));
         Assert.Equal(480, auto.Next(t.AddSeconds(9), PlayerState.Buffering, At(720), 0)?.Height);
+
+        // A measured speed but no known bitrate (mpv gives none for HLS variants): one step down.
+        auto.NewStream(t);
+        var unknown = At(720).Select(q => q with { Bitrate = 0 }).ToArray();
+        Assert.Null(auto.Next(t.AddSeconds(5), PlayerState.Buffering, unknown, 1_500_000));
+        Assert.Equal(480, auto.Next(t.AddSeconds(9), PlayerState.Buffering, unknown, 1_500_000)?.Height);
     }
 }

@@ -62,13 +62,14 @@ public sealed class FeedTests
     }
 
     [Fact]
-    public async Task Yacine_streams_rotate_and_a_renumbered_channel_is_found_by_name()
+    public async Task Yacine_streams_rotate_and_a_renumbered_channel_keeps_its_id()
     {
         string server = await Stand.StartAsync();
         var yacine = new YacineApi(Stand.NewPaths());
         var lineup = (await yacine.FetchAsync(default, true)).Channels;
-        Assert.All(lineup, c => Assert.True(c.NeedsResolve && c.Source == "yacine" && c.Url == ""));
-        var one = lineup.Single(c => c.Name == "Yacine One");
+        Assert.All(lineup, c => Assert.True(c.NeedsResolve && c.Source == "yacine"));
+        var one = lineup.Single(c => c.Id == "yacine:Yacine One");
+        Assert.Equal(server + "/yacine/channel/1", one.Url);
 
         var second = (await yacine.ResolveAsync(one, 3, default))!;
         Assert.Equal((2, 1, false), (second.Count, second.Index, second.Renumbered));
@@ -81,9 +82,9 @@ public sealed class FeedTests
         (await Stand.Client.PostAsync(server + "/yacine/renumber", null)).EnsureSuccessStatusCode();
         var moved = (await yacine.ResolveAsync(one, 0, default))!;
         Assert.True(moved.Renumbered);
-        Assert.NotEqual(one.Id, moved.Channel.Id);
+        Assert.Equal(one.Id, moved.Channel.Id);
         Assert.Equal(server + "/media/hls/v0/index.m3u8", moved.Channel.Url);
-        Assert.Contains(yacine.ReadCache(), c => c.Id == moved.Channel.Id);
+        Assert.Contains(yacine.ReadCache(), c => c.Id == one.Id && c.Url == server + "/yacine/channel/101");
     }
 
     [Fact]
@@ -97,5 +98,10 @@ public sealed class FeedTests
         Assert.Equal(file, await logos.GetAsync(server + "/media/logo.png", default));
         Assert.Equal(seen, StandIn.Requests.Count);
         Assert.Null(await logos.GetAsync(server + "/media/missing.png", default));
+
+        // Another row writing the same logo at that moment (here into <file>.tmp) costs this one nothing.
+        File.Delete(file!);
+        using (new FileStream(file + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
+            Assert.Equal(file, await logos.GetAsync(server + "/media/logo.png", default));
     }
 }

@@ -54,7 +54,12 @@ public sealed class PlaybackPathTests
         Assert.Equal(File.ReadAllText(Stand.Media("hls/v0/index.m3u8")), playlist);
 
         relay.Close();
-        Assert.False((await Stand.Client.GetAsync(local)).IsSuccessStatusCode);
+        var lines = new List<string>();
+        StreamRelay.Diagnostic = lines.Add;
+        try { Assert.False((await Stand.Client.GetAsync(local + "?token=t")).IsSuccessStatusCode); }
+        finally { StreamRelay.Diagnostic = null; }
+        // Written in full, so that the App's log mask takes the address.
+        Assert.Equal(new[] { local + "?token=t → 404 (no such session)" }, lines);
     }
 
     [Fact]
@@ -73,8 +78,8 @@ public sealed class PlaybackPathTests
         var (plain, key) = StreamResolver.SplitKey(bar with { Url = bar.Url + "#0011" });
         Assert.Equal(("http://h.example/a.m3u8|User-Agent=Box%201&X-Extra=1&X-Token=abc", "#0011"), (plain, key));
 
-        var redirected = await StreamResolver.ResolveAsync(server + "/redirect/hls/master.m3u8", "", "", false, default, null, true);
-        Assert.Equal(server + "/media/hls/master.m3u8", redirected.Url);
+        var redirected = await StreamResolver.ResolveAsync(server + "/redirect/hls/master.m3u8#key=1", "", "", false, default, null, true);
+        Assert.Equal(server + "/media/hls/master.m3u8#key=1", redirected.Url);
     }
 
     [Fact]

@@ -50,9 +50,10 @@ public sealed class AutoQuality
             _bufferingSince ??= now;
             if (current == 0 || now - _bufferingSince < LastingStall || now - _lastSwitch < Calm) return null;
             _bufferingSince = null;
-            // The best lower quality the measured speed carries; with no measure, one step.
+            // The best lower quality the measured speed carries; with no measure, or no known
+            // bitrate to measure against (mpv gives none for HLS variants), one step.
             var lower = ordered.Take(current).ToList();
-            var carried = speedBps > 0 ? lower.LastOrDefault(q => q.Bitrate > 0 && q.Bitrate * 1.2 <= speedBps) ?? lower[0] : lower.Last();
+            var carried = speedBps > 0 && lower.Any(q => q.Bitrate > 0) ? lower.LastOrDefault(q => q.Bitrate > 0 && q.Bitrate * 1.2 <= speedBps) ?? lower[0] : lower.Last();
             return Switch(now, carried);
         }
         if (state == PlayerState.Playing)

@@ -37,7 +37,7 @@ public sealed class MpvPlayer : IDisposable
     NamedPipeClientStream? _pipe;
     StreamWriter? _writer;
     long _nextId;
-    bool _disposed, _splash, _active, _loading, _paused, _buffering;
+    bool _disposed, _started, _splash, _active, _loading, _paused, _buffering;
     string _userAgent = "";
     string _codec = "", _hwdec = "";
 
@@ -87,6 +87,8 @@ public sealed class MpvPlayer : IDisposable
             "--volume=" + options.Volume, "--mute=" + (options.Muted ? "yes" : "no"),
             "--hwdec=" + (options.HardwareDecoding && !options.SafeMode ? "auto-safe" : "no"),
             "--cache=yes", "--cache-secs=" + options.BufferSeconds, "--user-agent=" + userAgent,
+            // mpv keeps pause across loadfile: a channel opened while paused must still play.
+            "--reset-on-next-file=pause",
         };
         if (options.Wid != 0) args.Add("--wid=" + options.Wid);
         if (options.ScreenshotDir.Length > 0) args.Add("--screenshot-directory=" + options.ScreenshotDir);
@@ -115,6 +117,7 @@ public sealed class MpvPlayer : IDisposable
             for (int i = 0; i < Observed.Length; i++)
                 await CommandAsync("observe_property", i + 1, Observed[i]).ConfigureAwait(false);
             await ShowSplashAsync().ConfigureAwait(false);
+            _started = true;
         }
         catch (Exception)
         {
@@ -345,7 +348,8 @@ public sealed class MpvPlayer : IDisposable
     void OnExited()
     {
         try { ExitCode = _process?.ExitCode; } catch (InvalidOperationException) { }
-        if (_disposed) return;
+        // A start that fails only throws: Exited is for an engine that had started.
+        if (_disposed || !_started) return;
         Diagnostic?.Invoke("mpv exited with code " + ExitCode);
         Exited?.Invoke();
     }

@@ -26,8 +26,11 @@ public sealed class LogoCache
             if (!response.IsSuccessStatusCode) return null;
             var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             Directory.CreateDirectory(_dir);
-            File.WriteAllBytes(file + ".tmp", bytes);
-            if (!File.Exists(file)) File.Move(file + ".tmp", file);
+            // A file of its own: two rows may ask for the same logo at once, and the first one in wins.
+            string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllBytes(temp, bytes);
+            try { File.Move(temp, file); }
+            catch (IOException) when (File.Exists(file)) { File.Delete(temp); }
             return file;
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException

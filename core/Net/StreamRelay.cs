@@ -94,13 +94,14 @@ public sealed class StreamRelay : IDisposable
             {
                 var stream = client.GetStream();
                 var (method, path, range) = await ReadRequestAsync(stream, ct).ConfigureAwait(false);
-                target = path;
+                // In full, so that the log's mask takes it: the path carries the live address.
+                target = "http://127.0.0.1:" + ((IPEndPoint)client.Client.LocalEndPoint!).Port + path;
                 var session = _session;
                 string prefix = session == null ? "" : "/" + session.Id + "/";
                 if (session == null || !path.StartsWith(prefix, StringComparison.Ordinal))
                 {
                     await WriteHeadAsync(stream, 404, null, 0).ConfigureAwait(false);
-                    Report(false, path + " → 404 (no such session)");
+                    Report(false, target + " → 404 (no such session)");
                     return;
                 }
                 string rest = path.Substring(prefix.Length);

@@ -24,11 +24,17 @@ public sealed class YacineApi
     public Task<FeedResult> FetchAsync(CancellationToken ct, bool force)
         => FeedCache.LoadAsync(_file, force, async () =>
             FeedCache.Parse(await Http.GetJsonAsync(ServerEndpoints.Current.Yacine + "/channels", ct).ConfigureAwait(false))
-                .Select(c => c with { NeedsResolve = true, Source = "yacine", Url = "" }).ToList());
+                // The Id comes from the name, not from the server's id, which moves when it renumbers.
+                .Select(c => c with
+                {
+                    Id = "yacine:" + c.Name, NeedsResolve = true, Source = "yacine",
+                    Url = ServerEndpoints.Current.Yacine + "/channel/" + Uri.EscapeDataString(c.Id),
+                }).ToList());
 
     /// <summary>
     /// Stream <c>attempt % count</c>, or null when the channel has none. A 404 means the server
-    /// renumbered its channels: the list is refetched and the channel found again by name.
+    /// renumbered its channels: the list is refetched and the channel with the same Id asked at
+    /// its new address.
     /// </summary>
     public async Task<ResolvedStream?> ResolveAsync(Channel channel, int attempt, CancellationToken ct)
     {
@@ -41,7 +47,7 @@ public sealed class YacineApi
         catch (PanelHttpException ex) when (ex.StatusCode == 404)
         {
             var fresh = await FetchAsync(ct, true).ConfigureAwait(false);
-            var moved = fresh.Channels.FirstOrDefault(c => c.Name == channel.Name);
+            var moved = fresh.Channels.FirstOrDefault(c => c.Id == channel.Id);
             if (moved == null) return null;
             channel = moved;
             renumbered = true;
@@ -55,5 +61,5 @@ public sealed class YacineApi
     }
 
     static Task<JToken> AskAsync(Channel channel, CancellationToken ct)
-        => Http.GetJsonAsync(ServerEndpoints.Current.Yacine + "/channel/" + Uri.EscapeDataString(channel.Id), ct);
+        => Http.GetJsonAsync(channel.Url, ct);
 }

@@ -56,10 +56,11 @@ public static class StreamResolver
         }
         if (force)
         {
-            // Only the final address after redirects is wanted; the body is never read.
+            // Only the final address after redirects is wanted; the body is never read. The key
+            // fragment is sent to no server, or the redirect keeps it and it would come back twice.
             int hash = url.IndexOf('#');
             string fragment = hash >= 0 ? url.Substring(hash) : "";
-            string target = url;
+            string target = hash >= 0 ? url.Substring(0, hash) : url;
             using var response = await Http.SendAsync(() =>
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, target);
