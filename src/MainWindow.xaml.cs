@@ -761,6 +761,7 @@ namespace Quaverex.App
 
         void UpdateFooter()
         {
+            if (_tab == MainTab.Iptv) return;   // the IPTV tab's footer is the one ShowIptv wrote
             var sb = new StringBuilder();
             sb.Append(_visible.Count).Append(" قناة");
             if (_tab == MainTab.Channels)
