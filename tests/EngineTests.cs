@@ -110,13 +110,14 @@ public sealed class EngineTests
 
         using var wrong = new Run("/nonexistent/mpv");
         await Assert.ThrowsAnyAsync<Exception>(() => wrong.Player.StartAsync(wrong.Options, "", default));
+        Assert.DoesNotContain(Process.GetProcessesByName("mpv"),
+            p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(wrong.Options.PipeName));
+
         // An engine that dies during its start only throws: no Exited to restart it a second time.
         using var dies = new Run("/bin/false");
         await Assert.ThrowsAnyAsync<Exception>(() => dies.Player.StartAsync(dies.Options, "", default));
         await Task.Delay(500);
         Assert.DoesNotContain("exited", dies.Seen);
-        Assert.DoesNotContain(Process.GetProcessesByName("mpv"),
-            p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(wrong.Options.PipeName));
     }
 
     [Fact]

@@ -56,7 +56,12 @@ public sealed class PlaybackPathTests
         relay.Close();
         var lines = new List<string>();
         StreamRelay.Diagnostic = lines.Add;
-        try { Assert.False((await Stand.Client.GetAsync(local + "?token=t")).IsSuccessStatusCode); }
+        try
+        {
+            Assert.False((await Stand.Client.GetAsync(local + "?token=t")).IsSuccessStatusCode);
+            // The line is written after the answer.
+            for (int i = 0; i < 50 && lines.Count == 0; i++) await Task.Delay(20);
+        }
         finally { StreamRelay.Diagnostic = null; }
         // Written in full, so that the App's log mask takes the address.
         Assert.Equal(new[] { local + "?token=t → 404 (no such session)" }, lines);
