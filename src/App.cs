@@ -201,11 +201,13 @@ public partial class App : Application
             System.Globalization.CultureInfo.InvariantCulture;
 
         // Marking UI exceptions handled keeps the app running after a dispatcher error. The error
-        // is only logged.
+        // is only logged, unless no window is on screen: a start that failed before one showed
+        // would otherwise keep an invisible process running.
         DispatcherUnhandledException += (_, ex) =>
         {
             Log("UI exception: " + ex.Exception);
             ex.Handled = true;
+            if (MainWindow?.IsVisible != true) Shutdown(1);
         };
         AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
             Log("Unhandled: " + ex.ExceptionObject);

@@ -1585,9 +1585,9 @@ namespace Quaverex.App
                 BuildItems(result.Channels, _flash);
                 RebuildLists();
                 // After a renew the channel list is rebuilt, so the old item is matched by name;
-                // failing that, the first channel plays.
+                // failing that, the first channel plays. A channel picked during the renew stays.
                 var next = _flash.FirstOrDefault(c => c.Name == item.Name) ?? _flash.FirstOrDefault();
-                if (next != null && !_closing)
+                if (next != null && _current?.Id == item.Id && !_closing)
                 {
                     ShowToast("تم تجديد السيرفر تلقائياً — استئناف البث");
                     await PlayAsync(next, false);
@@ -2035,10 +2035,14 @@ namespace Quaverex.App
                     var backup = await App.Feeds.FetchAsync(FeedKind.Flash, CancellationToken.None, true);
                     BuildItems(backup.Channels, _flash);
                     RebuildLists();
+                    ShowToast("تعذّر الاتصال بالمصدر — تم تفعيل البث الاحتياطي", true);
+                    SetStatus(StatusKind.Idle, "جاهز — البث الاحتياطي");
                 }
-                catch { }
-                ShowToast("تعذّر الاتصال بالمصدر — تم تفعيل البث الاحتياطي", true);
-                SetStatus(StatusKind.Idle, "جاهز — البث الاحتياطي");
+                catch
+                {
+                    ShowToast("تعذّر الاتصال بالمصدر", true);
+                    SetStatus(StatusKind.Error, "تعذّر التحديث");
+                }
             }
             finally
             {
