@@ -44,7 +44,7 @@ namespace Quaverex.App
         int _crashStreak;
 
         // ---- data ----
-        readonly List<ChannelItem> _flash = new();   // AlveRex
+        readonly List<ChannelItem> _alveRex = new();   // AlveRex
         readonly List<ChannelItem> _ycn = new();      // Yacine
         readonly List<ChannelItem> _quaverex3 = new();    // Quaverex 3
         readonly List<ChannelItem> _quaverex4 = new();    // Quaverex 4
@@ -466,7 +466,7 @@ namespace Quaverex.App
         {
             var alveRex = App.AlveRex.ReadCache();
             var flash = App.Feeds.ReadCache(FeedKind.Flash);
-            BuildItems(alveRex.Count > 0 ? alveRex : flash, _flash);
+            BuildItems(alveRex.Count > 0 ? alveRex : flash, _alveRex);
             BuildItems(flash, _quaverex3);
             BuildItems(App.Yacine.ReadCache(), _ycn);
             BuildItems(App.Streams.ReadCache(), _quaverex4);
@@ -487,7 +487,7 @@ namespace Quaverex.App
             TryAutoPlay();
         }
 
-        bool HasChannels => _flash.Count + _ycn.Count + _quaverex3.Count + _quaverex4.Count > 0 || _xt.Values.Any(l => l.Count > 0);
+        bool HasChannels => _alveRex.Count + _ycn.Count + _quaverex3.Count + _quaverex4.Count > 0 || _xt.Values.Any(l => l.Count > 0);
 
         void LoadIptvCache(XtreamServer server)
         {
@@ -591,7 +591,7 @@ namespace Quaverex.App
             try
             {
                 var results = await Task.WhenAll(
-                    Load(MainTab.Channels, "alverex", FetchAlveRex, _flash),
+                    Load(MainTab.Channels, "alverex", FetchAlveRex, _alveRex),
                     Load(MainTab.Quaverex2, "yacine tv", () => App.Yacine.FetchAsync(CancellationToken.None, force), _ycn),
                     Load(MainTab.Quaverex3, "flash", () => flashFeed.Value, _quaverex3),
                     Load(MainTab.Quaverex4, "alverex 4", () => App.Streams.FetchAsync(CancellationToken.None, force), _quaverex4),
@@ -688,11 +688,11 @@ namespace Quaverex.App
             MainTab.Quaverex2 => _ycn,
             MainTab.Quaverex3 => _quaverex3,
             MainTab.Quaverex4 => _quaverex4,
-            MainTab.Favorites => _flash.Concat(_quaverex3).Concat(_quaverex4).Concat(_ycn)
+            MainTab.Favorites => _alveRex.Concat(_quaverex3).Concat(_quaverex4).Concat(_ycn)
                 .Concat(_xt.Values.SelectMany(l => l))
                 .Where(c => c.IsFavorite)
                 .Distinct(),
-            _ => _flash,
+            _ => _alveRex,
         };
 
         void RebuildLists()
@@ -1582,11 +1582,11 @@ namespace Quaverex.App
             try
             {
                 var result = await App.AlveRex.RenewAccountAsync(CancellationToken.None);
-                BuildItems(result.Channels, _flash);
+                BuildItems(result.Channels, _alveRex);
                 RebuildLists();
                 // After a renew the channel list is rebuilt, so the old item is matched by name;
                 // failing that, the first channel plays. A channel picked during the renew stays.
-                var next = _flash.FirstOrDefault(c => c.Name == item.Name) ?? _flash.FirstOrDefault();
+                var next = _alveRex.FirstOrDefault(c => c.Name == item.Name) ?? _alveRex.FirstOrDefault();
                 if (next != null && _current?.Id == item.Id && !_closing)
                 {
                     ShowToast("تم تجديد السيرفر تلقائياً — استئناف البث");
@@ -2014,16 +2014,16 @@ namespace Quaverex.App
             {
                 await App.RefreshEndpointsAsync();
                 var result = await App.AlveRex.RenewAccountAsync(CancellationToken.None);
-                BuildItems(result.Channels, _flash);
+                BuildItems(result.Channels, _alveRex);
                 RebuildLists();
                 UpdateAccountDisplay();
                 ShowToast("تم تحديث القنوات وسيرفر AlveRex");
                 SetStatus(StatusKind.Idle, "جاهز — تم التحديث");
-                if (_tab == MainTab.Channels && _flash.Count > 0)
+                if (_tab == MainTab.Channels && _alveRex.Count > 0)
                 {
                     var next = _current == null
-                        ? _flash[0]
-                        : _flash.FirstOrDefault(c => c.Name == _current.Name) ?? _flash[0];
+                        ? _alveRex[0]
+                        : _alveRex.FirstOrDefault(c => c.Name == _current.Name) ?? _alveRex[0];
                     _ = PlayAsync(next, true);
                 }
             }
@@ -2033,7 +2033,7 @@ namespace Quaverex.App
                 try
                 {
                     var backup = await App.Feeds.FetchAsync(FeedKind.Flash, CancellationToken.None, true);
-                    BuildItems(backup.Channels, _flash);
+                    BuildItems(backup.Channels, _alveRex);
                     RebuildLists();
                     ShowToast("تعذّر الاتصال بالمصدر — تم تفعيل البث الاحتياطي", true);
                     SetStatus(StatusKind.Idle, "جاهز — البث الاحتياطي");
