@@ -177,15 +177,15 @@ public partial class App : Application
         Paths = new AppPaths();
         // These static hooks are set before Settings and the services are built, so their logging
         // is in place from the start.
-        Quaverex.Core.Net.OstoraKeys.FilePath =
-            System.IO.Path.Combine(Paths.Root, "ostora-keys.json");
-        Quaverex.Core.Net.OstoraKeys.OnMissing = n => Log(
+        OstoraKeys.FilePath =
+            Path.Combine(Paths.Root, "ostora-keys.json");
+        OstoraKeys.OnMissing = n => Log(
             "ostora key unknown (not in the server's ostoraKeys, not in ostora-keys.json): " + n);
-        Quaverex.Core.Net.StreamRelay.Diagnostic = line => Log("relay: " + line);
+        StreamRelay.Diagnostic = line => Log("relay: " + line);
         // Relay diagnostics follow the same switch that keeps links unmasked in the log.
-        Quaverex.Core.Net.StreamRelay.DiagnosticAll = Quaverex.App.App.Debug;
+        StreamRelay.DiagnosticAll = Debug;
         Settings = AppSettings.Load(Paths);
-        Quaverex.Core.Net.Doh.Shared.UseFile(System.IO.Path.Combine(Paths.Cache, "d1.dat"));
+        Doh.Shared.UseFile(Path.Combine(Paths.Cache, "d1.dat"));
         Logos = new LogoCache(Paths);
         Feeds = new FeedService(Paths);
         AlveRex = new AlveRexEngine(Paths);
@@ -211,7 +211,7 @@ public partial class App : Application
         };
         AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
             Log("Unhandled: " + ex.ExceptionObject);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, ex) =>
+        TaskScheduler.UnobservedTaskException += (_, ex) =>
         {
             Log("Task: " + ex.Exception);
             ex.SetObserved();
@@ -242,7 +242,7 @@ public partial class App : Application
         }
 
         // Endpoints start only after the licence is confirmed and before the window is created.
-        await Endpoints.StartAsync(System.Threading.CancellationToken.None);
+        await Endpoints.StartAsync(CancellationToken.None);
 
         var window = new MainWindow();
         MainWindow = window;
@@ -286,13 +286,13 @@ public partial class App : Application
         Log("network guard: " + sniffer);
         // The warning is right-aligned with RTL reading for its Arabic text. It blocks until
         // dismissed, and the caller then shuts down.
-        System.Windows.MessageBox.Show(
+        MessageBox.Show(
             $"لازم تقفل برنامج فحص الشبكة ({sniffer}) وبعدها تفتح AlveRex تاني.",
-            "AlveRex", System.Windows.MessageBoxButton.OK,
-            System.Windows.MessageBoxImage.Warning,
-            System.Windows.MessageBoxResult.OK,
-            System.Windows.MessageBoxOptions.RightAlign |
-            System.Windows.MessageBoxOptions.RtlReading);
+            "AlveRex", MessageBoxButton.OK,
+            MessageBoxImage.Warning,
+            MessageBoxResult.OK,
+            MessageBoxOptions.RightAlign |
+            MessageBoxOptions.RtlReading);
         return false;
     }
 

@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
         OnBufferChanged(this, default!);
     }
 
-    private void OnBufferChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
+    private void OnBufferChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         // The slider snaps to whole ticks from 1 to 30, so the cast only drops a zero fraction.
         if (BufferText is not null) BufferText.Text = $"{(int)BufferSlider.Value} ث";
